@@ -1,0 +1,8 @@
+namespace EnrollmentLib
+{
+	interface EnrollmentProcessor
+	{
+		byte[] GenerateCSR(ProtocolFile file);
+		string GetKeyName(string subject);
+	}
+}

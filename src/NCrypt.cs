@@ -113,6 +113,20 @@ namespace EnrollmentLib
         }
 
 
+        internal X509Certificate2 GetEKCertCertificate()
+        {
+            byte[] ekCert = new byte[4096];
+            UInt32 size = 0;
+            if (Native.CheckStatus(Native.NCryptGetProperty(provider, "PCP_EKCERT", ekCert, (UInt32)ekCert.Length, out size, 0)))
+            {
+                var certBytes = new byte[size];
+                Buffer.BlockCopy(ekCert, 0, certBytes, 0, (int)size);
+                return new X509Certificate2(certBytes);
+            }
+            return null;
+        }
+
+
         internal class KeyInfo
         {
             public byte[] IdBinding;

@@ -11,6 +11,7 @@ using Org.BouncyCastle.Asn1.Utilities;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
+using X509Extension = Org.BouncyCastle.Asn1.X509.X509Extension;
 
 namespace EnrollmentLib
 {

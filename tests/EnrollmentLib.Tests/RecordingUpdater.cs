@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using EnrollmentLib;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -22,5 +24,19 @@ namespace EnrollmentLib.Tests
         }
 
         public (string Message, bool Success, Exception Exception) Last => Updates[Updates.Count - 1];
+    }
+
+    static class TestServer
+    {
+        static readonly Lazy<EnrollmentServer.Server> server = new(() =>
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return new EnrollmentServer.Server($"http://127.0.0.1:{port}/");
+        });
+
+        public static string BaseUrl => server.Value.BaseUrl;
     }
 }

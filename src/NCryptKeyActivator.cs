@@ -38,12 +38,14 @@ namespace EnrollmentLib
             }
 
             using (var nCrypt = new NCrypt(Provider)) {
-                if (nCrypt.GetEKCertCertificate() == null) {
+                var ekCert = nCrypt.GetEKCertCertificate();
+                if (ekCert == null) {
                     throw new Exception("Could not get EK Cert");
                 }
 
                 var keyInfo = nCrypt.CreateAIK(AIKName);
                 var tpmInfo = NCrypt.ParseIDBinding(keyInfo.IdBinding);
+                tpmInfo.EKCert = ekCert.RawData;
 
                 byte[] exponent;
                 byte[] modulus;

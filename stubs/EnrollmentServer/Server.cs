@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Pkcs;
-using BcExtension = Org.BouncyCastle.Asn1.X509.X509Extension;
 
 namespace EnrollmentServer
 {
@@ -179,8 +178,8 @@ namespace EnrollmentServer
         // .2 must start with SHA-256 of the CSR's SubjectPublicKeyInfo.
         void CheckAttestation(Org.BouncyCastle.Asn1.X509.X509Extensions extensions, byte[] spki)
         {
-            byte[] Octets(string n) => Asn1OctetString.GetInstance(BcExtension.ConvertValueToObject(
-                extensions.GetExtension(new DerObjectIdentifier(AttestationOid + n)) ?? throw new Exception("Missing attestation extension " + n))).GetOctets();
+            byte[] Octets(string n) => (extensions.GetExtension(new DerObjectIdentifier(AttestationOid + n))
+                ?? throw new Exception("Missing attestation extension " + n)).Value.GetOctets();
             byte[] secret = Octets("1"), attestation = Octets("2"), signature = Octets("3");
 
             if (!secrets.TryRemove(Convert.ToBase64String(secret), out byte[] aikSpki))

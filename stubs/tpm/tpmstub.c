@@ -412,7 +412,7 @@ uint32_t PcpToolCreateAIK(void *provider, const uint16_t *name, void **key, unsi
 	int derLen = spki(k->pkey, &der);
 	SHA256(der, derLen, digest);
 	uint32_t status = NTE_FAIL;
-	if (sign_digest(k->pkey, EVP_sha256(), digest, sizeof digest, sig, &sigLen)) {
+	if (sign_sha256(k->pkey, digest, sizeof digest, sig, &sigLen)) {
 		uint32_t total = 6 + derLen + nameLen + sizeof digest + sigLen;
 		unsigned char *blob = malloc(total), *p = blob;
 		put_u16be(p, derLen);

@@ -67,5 +67,21 @@ namespace EnrollmentLib.Tests
             Assert.Equal("Could not download certificate from server after 3 attempts", updater.Last.Exception.Message);
             Assert.Empty(updater.Finalized);
         }
+
+        [Fact]
+        public void AttestedEnrollmentIsIssuedOnlyWithProvenKey()
+        {
+            var updater = new RecordingUpdater();
+            EnrollProcess.EnrollFile(Request("{'version':2,'key':{'type':'RSA','length':2048},'attestation':{'require_attestation':true,'postback_url':'"
+                + TestServer.BaseUrl + "attest'},'csr':{'subject':'CN=Attested Device, O=Example','postback_url':'" + TestServer.BaseUrl + "csr','postback_format':'PEM'}}"), updater);
+            AssertIssued(updater, "CN=Attested Device, O=Example");
+
+            updater = new RecordingUpdater();
+            EnrollProcess.EnrollFile(Request("{'version':2,'key':{'type':'RSA','length':2048},'attestation':{'require_attestation':true},'csr':{'subject':'CN=Attested Device, O=Example','postback_url':'"
+                + TestServer.BaseUrl + "csr'}}"), updater);
+            Assert.Equal("Attested certificates require CSR and attestation postback URLs", updater.Last.Message);
+            Assert.NotNull(updater.Last.Exception);
+            Assert.Empty(updater.Finalized);
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace EnrollmentLib.Tests
             var now = DateTimeOffset.UtcNow;
             return issuer == null
                 ? request.CreateSelfSigned(now.AddDays(-1), now.AddDays(2))
-                : request.Create(issuer, now.AddHours(-1), now.AddDays(1), new byte[] { 1, 2, 3, 4 });
+                : request.Create(issuer, now.AddHours(-1), issuer.NotAfter.AddHours(-1), new byte[] { 1, 2, 3, 4 });
         }
 
         [Fact]

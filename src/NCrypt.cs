@@ -14,7 +14,7 @@ namespace EnrollmentLib
     {
         internal NCrypt(String providerName)
         {
-            Native.NCryptOpenStorageProvider(out provider, providerName, 0);
+            Native.CheckStatus(Native.NCryptOpenStorageProvider(out provider, providerName, 0));
         }
 
         ~NCrypt()
@@ -40,7 +40,8 @@ namespace EnrollmentLib
 
         /// <summary>
         /// Steps run in this order: open the AIK, recover the server secret, create the new key,
-        /// then have the AIK attest it. The AIK handle is always freed.
+        /// then have the AIK attest it. The new key's handle is freed after the attestation, and
+        /// the AIK handle is always freed.
         /// </summary>
         internal ActivationAndKey ActivateAIKAndAttestNewKey(String AIKName, string subKeyName, byte[] activationCredential, byte[] encryptedSecret)
         {
@@ -64,10 +65,19 @@ namespace EnrollmentLib
                 }
 
                 var keyInfo = CreateKey(subKeyName);
+                if (keyInfo == null)
+                {
+                    throw new Exception("Could not create the key");
+                }
 
                 // An empty nonce is passed, so the attestation is bound to no fresh value.
                 var blob = GenerateKeyAttestation(hAik, keyInfo.hKey, new byte[0]);
+                Native.NCryptFreeObject(keyInfo.hKey);
                 AttestationBlob attestationInfo = ParseAttestationBlob(blob);
+                if (attestationInfo == null)
+                {
+                    throw new Exception("Could not parse the key attestation");
+                }
 
                 return new ActivationAndKey()
                 {
@@ -190,8 +200,12 @@ namespace EnrollmentLib
                 UInt32 sigSize = 0;
                 // Flag 0x2 selects PKCS#1 padding. The signature size is taken from the reported
                 // length.
-                Native.NCryptSignHash(hKey, ptrPaddingPFO, hash, (uint)hash.Length, signature, (uint)signature.Length, out sigSize, 0x2);
+                var status = Native.NCryptSignHash(hKey, ptrPaddingPFO, hash, (uint)hash.Length, signature, (uint)signature.Length, out sigSize, 0x2);
                 Marshal.FreeHGlobal(ptrPaddingPFO);
+                if (!Native.CheckStatus(status))
+                {
+                    return null;
+                }
                 var signatureResult = new byte[sigSize];
                 Buffer.BlockCopy(signature, 0, signatureResult, 0, (int)sigSize);
 

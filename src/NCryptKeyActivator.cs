@@ -44,6 +44,10 @@ namespace EnrollmentLib
                 }
 
                 var keyInfo = nCrypt.CreateAIK(AIKName);
+                if (keyInfo == null) {
+                    throw new Exception("Could not create the AIK");
+                }
+                Native.NCryptFreeObject(keyInfo.hKey);
                 var tpmInfo = NCrypt.ParseIDBinding(keyInfo.IdBinding);
                 tpmInfo.EKCert = ekCert.RawData;
 
@@ -91,6 +95,11 @@ namespace EnrollmentLib
             using (var nCrypt = new NCrypt(Provider))
             {
                 var key = nCrypt.CreateKey(keyName);
+                if (key == null)
+                {
+                    throw new Exception("Could not create the key");
+                }
+                Native.NCryptFreeObject(key.hKey);
                 return key.ExportedPublic;
             }
         }
@@ -106,8 +115,11 @@ namespace EnrollmentLib
         {
             // Opens the TPM key by name from the same provider, so the certificate is bound to the
             // hardware key.
-            var csp = new RSACng(CngKey.Open(keyName, new CngProvider(Provider)));
-            return cert.CopyWithPrivateKey(csp);
+            using (var key = CngKey.Open(keyName, new CngProvider(Provider)))
+            {
+                var csp = new RSACng(key);
+                return cert.CopyWithPrivateKey(csp);
+            }
         }
 
 

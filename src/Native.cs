@@ -64,7 +64,7 @@ namespace EnrollmentLib
                         IntPtr hExportKey, 
                         String pszBlobType,
                         IntPtr ParameterList, 
-            out         byte[] pbOutput, 
+            [Out]       byte[] pbOutput, 
                         UInt32 cbOutput,
             out         UInt32 pcbResult,
                         uint dwFlags);

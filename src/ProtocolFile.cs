@@ -201,7 +201,7 @@ namespace EnrollmentLib
 			}
 
 			// If the protocol file has specified something other than ANY
-			if (this.Csr.SignatureHash != "ANY")
+			if (this.Csr.SignatureHash != null && this.Csr.SignatureHash != "ANY")
 			{
 				csrProperties.HashAlgorithmName = this.Csr.SignatureHash;
 			}

@@ -103,13 +103,19 @@ namespace EnrollmentLib
 
 			// If it's a 202 Accepted, try pulling from the download url
 			if (file.Version >= 3 && resp.StatusCode == HttpStatusCode.Accepted) {
-				resp = Utils.GetDelayedCertificate(file, updater, resp);
+				using (HttpWebResponse accepted = resp)
+				{
+					resp = Utils.GetDelayedCertificate(file, updater, accepted);
+				}
 			}
 
 			// If the signature is deferred, the server may respond other ways
-			if (resp.StatusCode == HttpStatusCode.OK)
+			using (resp)
 			{
-				return BytesFromStream(resp.GetResponseStream());
+				if (resp.StatusCode == HttpStatusCode.OK)
+				{
+					return BytesFromStream(resp.GetResponseStream());
+				}
 			}
 
 			// No certificate delivered
@@ -131,11 +137,11 @@ namespace EnrollmentLib
 			}
 			if (!String.IsNullOrEmpty(originalResponse.Headers["retry_period"]))
 			{
-				Int32.TryParse(originalResponse.Headers["retry_period"], out retryPeriod);
+				retryPeriod = Int32.TryParse(originalResponse.Headers["retry_period"], out int headerPeriod) ? headerPeriod : retryPeriod;
 			}
 			if (!String.IsNullOrEmpty(originalResponse.Headers["retry_attempts"]))
 			{
-				Int32.TryParse(originalResponse.Headers["retry_attempts"], out retryAttempts);
+				retryAttempts = Int32.TryParse(originalResponse.Headers["retry_attempts"], out int headerAttempts) ? headerAttempts : retryAttempts;
 			}
 
 			// Do initial 200 response check
@@ -147,6 +153,7 @@ namespace EnrollmentLib
 			int attempts = 0;
 			while (resp.StatusCode == HttpStatusCode.NoContent && attempts < retryAttempts) {
 				attempts += 1;
+				resp.Close();
 				Thread.Sleep(retryPeriod * 1000);
 				req = WebRequest.CreateHttp(downloadURI);
 				req.Method = "GET";

@@ -65,10 +65,6 @@ namespace EnrollmentLib
                 }
 
                 var keyInfo = CreateKey(subKeyName);
-                if (keyInfo == null)
-                {
-                    throw new Exception("Could not create the key");
-                }
 
                 // An empty nonce is passed, so the attestation is bound to no fresh value.
                 var blob = GenerateKeyAttestation(hAik, keyInfo.hKey, new byte[0]);
@@ -169,7 +165,7 @@ namespace EnrollmentLib
                 Buffer.BlockCopy(aikPub, 0, data.PublicBytes, 0, (int)pubSize);
                 return data;
             }
-            return null;
+            throw new Exception("Could not create the AIK");
         }
 
 
@@ -235,7 +231,7 @@ namespace EnrollmentLib
                     ExportedPublic = exportedPublic
                 };
             }
-            return null;
+            throw new Exception("Could not create the key");
         }
 
         private byte[] GenerateKeyAttestation(IntPtr hAIK, IntPtr hKey, byte[] nonce)

@@ -44,9 +44,6 @@ namespace EnrollmentLib
                 }
 
                 var keyInfo = nCrypt.CreateAIK(AIKName);
-                if (keyInfo == null) {
-                    throw new Exception("Could not create the AIK");
-                }
                 Native.NCryptFreeObject(keyInfo.hKey);
                 var tpmInfo = NCrypt.ParseIDBinding(keyInfo.IdBinding);
                 tpmInfo.EKCert = ekCert.RawData;
@@ -95,10 +92,6 @@ namespace EnrollmentLib
             using (var nCrypt = new NCrypt(Provider))
             {
                 var key = nCrypt.CreateKey(keyName);
-                if (key == null)
-                {
-                    throw new Exception("Could not create the key");
-                }
                 Native.NCryptFreeObject(key.hKey);
                 return key.ExportedPublic;
             }

@@ -33,7 +33,7 @@ namespace EnrollmentLib
         {
             public byte[] ActivationSecret;
             public byte[] Key;
-            public byte[] Attestion;
+            public byte[] Attestation;
             public byte[] Signature;
         }
 
@@ -79,7 +79,7 @@ namespace EnrollmentLib
                 {
                     ActivationSecret = secret,
                     Key = keyInfo.ExportedPublic,
-                    Attestion = attestationInfo.Attestation,
+                    Attestation = attestationInfo.Attestation,
                     Signature = attestationInfo.Signature
                 };
             }
@@ -142,7 +142,7 @@ namespace EnrollmentLib
         }
 
 
-        internal KeyInfo CreateAIK(string aIKKeyName)
+        internal KeyInfo CreateAIK(string aikKeyName)
         {
 
             byte[] idBinding = new byte[1024];
@@ -153,7 +153,7 @@ namespace EnrollmentLib
 
             // Both output buffers are 1024 bytes, and the results are trimmed to the sizes
             // reported.
-            if (Native.CheckStatus(Native.PcpToolCreateAIK(provider, aIKKeyName, out hAIK, idBinding, 1024, out idSize, aikPub, 1024, out pubSize)))
+            if (Native.CheckStatus(Native.PcpToolCreateAIK(provider, aikKeyName, out hAIK, idBinding, 1024, out idSize, aikPub, 1024, out pubSize)))
             {
                 var data = new KeyInfo()
                 {
@@ -183,21 +183,20 @@ namespace EnrollmentLib
                 // names SHA-256 for the PKCS#1 DigestInfo.
                 var hash = SHA256.Create().ComputeHash(unsigned);
 
-                Native.PKCS1_PADDING_INFO pkcs1Paddinginfo = new Native.PKCS1_PADDING_INFO();
+                Native.PKCS1_PADDING_INFO paddingInfo = new Native.PKCS1_PADDING_INFO();
 
-                pkcs1Paddinginfo.pszAlgId = HashAlgorithmName.SHA256.Name;
-                var paddingInfo = pkcs1Paddinginfo;
+                paddingInfo.pszAlgId = HashAlgorithmName.SHA256.Name;
 
                 var size = Marshal.SizeOf(paddingInfo);
-                var ptrPaddingPFO = Marshal.AllocHGlobal(size);
-                Marshal.StructureToPtr(paddingInfo, ptrPaddingPFO, false);
+                var ptrPaddingInfo = Marshal.AllocHGlobal(size);
+                Marshal.StructureToPtr(paddingInfo, ptrPaddingInfo, false);
 
                 byte[] signature = new byte[1024];
                 UInt32 sigSize = 0;
                 // Flag 0x2 selects PKCS#1 padding. The signature size is taken from the reported
                 // length.
-                var status = Native.NCryptSignHash(hKey, ptrPaddingPFO, hash, (uint)hash.Length, signature, (uint)signature.Length, out sigSize, 0x2);
-                Marshal.FreeHGlobal(ptrPaddingPFO);
+                var status = Native.NCryptSignHash(hKey, ptrPaddingInfo, hash, (uint)hash.Length, signature, (uint)signature.Length, out sigSize, 0x2);
+                Marshal.FreeHGlobal(ptrPaddingInfo);
                 if (!Native.CheckStatus(status))
                 {
                     return null;

@@ -28,11 +28,11 @@ namespace EnrollmentLib
 
         public TPMInfo GetTPMInfoWithNewAIK(String AIKName) {
 
-            byte[] nonceOut;
-            byte[] paramsOut;
+            byte[] name;
+            byte[] qualifiedName;
             // Reads the EK from persistent handle 0x81010001 with errors allowed. A missing EK
             // returns null instead of throwing.
-            EKpub = tpm._AllowErrors().ReadPublic(hEK, out nonceOut, out paramsOut);
+            EKpub = tpm._AllowErrors().ReadPublic(hEK, out name, out qualifiedName);
             if (!tpm._LastCommandSucceeded()) {
                 return null;
             }
@@ -80,7 +80,7 @@ namespace EnrollmentLib
 
                 return new AttestedKeyInfo() {
                     RecoveredSecret = activationInfo.ActivationSecret,
-                    Attestation = activationInfo.Attestion,
+                    Attestation = activationInfo.Attestation,
                     PublicKey = activationInfo.Key,
                     AttestedSignature = activationInfo.Signature
                 };

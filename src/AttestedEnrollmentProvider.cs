@@ -52,10 +52,10 @@ namespace EnrollmentLib
                 System.Net.WebClient client = new System.Net.WebClient();
                 client.Headers.Add("Content-Type", "text/json");
                 string TpmInfoJSONstring = Newtonsoft.Json.JsonConvert.SerializeObject(TpmInfo);
-                byte[] TpmInfoJSON = client.UploadData(file.Attestation.PostbackURL, "POST", System.Text.Encoding.UTF8.GetBytes(TpmInfoJSONstring));
+                byte[] activationCredentialsJSON = client.UploadData(file.Attestation.PostbackURL, "POST", System.Text.Encoding.UTF8.GetBytes(TpmInfoJSONstring));
 
                 // We need the AIK to be generated first to sign with it
-                keyInfo = store.GenerateAttestedKey(AIKName, KeyName, TpmInfoJSON);
+                keyInfo = store.GenerateAttestedKey(AIKName, KeyName, activationCredentialsJSON);
             } else {
                 return null;
             }
@@ -146,7 +146,6 @@ namespace EnrollmentLib
             var publicKey = PublicKeyFactory.CreateKey(keyInfo.PublicKey);
             Asn1Set attributes = null;
 
-            X509ExtensionsGenerator exGen = new X509ExtensionsGenerator();
             var extnOIDs = new List<DerObjectIdentifier>();
             var extnValues = new List<X509Extension>();
             // Without an activation secret, the extension request is still emitted but with an
@@ -166,7 +165,7 @@ namespace EnrollmentLib
             attributes = new DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest, new DerSet(new X509Extensions(extnOIDs, extnValues))));
 
             // The algorithm name must match how NCrypt signs: a SHA-256 hash with PKCS#1 padding.
-            csr = new Pkcs10CertificationRequestDelaySigned("SHA256WITHRSA", subject, publicKey, attributes);;
+            csr = new Pkcs10CertificationRequestDelaySigned("SHA256WITHRSA", subject, publicKey, attributes);
         }
 
         public byte[] GetUnsigned() { 

@@ -58,25 +58,23 @@ namespace EnrollmentLib
                     byte[] returnedData = Utils.PostCsr(file, updater, csrBytes);
                     updater.Update("Certificate downloaded. Installing.", false);
 
-                    var AsAsciiString = System.Convert.ToBase64String(returnedData);
-
                     // PEM input yields each decoded block. A failure to parse falls back to
                     // treating the response as one raw DER blob. A null result from parsing leaves
                     // the list empty.
-                    var Array = new System.Collections.Generic.List<byte[]>();
+                    var certChain = new System.Collections.Generic.List<byte[]>();
                     try
                     {
                         var Pems = PemHandler.GetRawContents(System.Text.Encoding.UTF8.GetString(returnedData));
                         if(Pems != null) {
-                            Array = Pems;
+                            certChain = Pems;
                         }
                     }
                     catch
                     {
-                        Array.Add(returnedData);
+                        certChain.Add(returnedData);
                     }
 
-                    updater.FinalizeCert(Array, provider.GetKeyName(file.Csr.Subject));
+                    updater.FinalizeCert(certChain, provider.GetKeyName(file.Csr.Subject));
                 }
                 else
                 {

@@ -40,7 +40,6 @@ namespace EnrollmentLib
 				// Go through the middle ones and put them in the CA store
 				chainStore = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
 				chainStore.Open(OpenFlags.ReadWrite);
-				X509Certificate2Collection intermediates = chainStore.Certificates;
 				for (int i = 1; i < certChain.Count - 1; i++)
 				{
 					X509Certificate2 cert = new X509Certificate2(certChain[i]);

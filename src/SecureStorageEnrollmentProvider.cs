@@ -14,7 +14,7 @@ namespace EnrollmentLib
 		{
 			string keyName = MakeKeyName(file.Csr.Subject);
 
-			// Can't do attestion at all as we can't serialize any of the key information
+			// Can't do attestation at all as we can't serialize any of the key information
 			if (file.Attestation.RequireAttestation)
 			{
 				return null;
